@@ -349,13 +349,13 @@ namespace OmnichannelSync.Views
                                             try
                                             {
                                                 // This sends an absolute stock level, not a change:
-                                                // hasDelta is false and deltaQty is 0. Branch and
+                                                // isDelta is false and deltaQty is 0. Branch and
                                                 // location are fixed at 1.
                                                 var deltaPayload = new
                                                 {
                                                     itemId = live.Item1,
-                                                    newStockQty = live.Item2,
-                                                    hasDelta = false,
+                                                    stock = live.Item2,
+                                                    isDelta = false,
                                                     deltaQty = 0m,
                                                     branchId = 1L,
                                                     locationId = 1L,
