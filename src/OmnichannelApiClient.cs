@@ -10,6 +10,9 @@ namespace OmnichannelSync
 {
     public static class OmnichannelApiClient
     {
+        // The host's appSettings may hold these as OmnichannelSync.SecretKey, OmnichannelSync.AesKey
+        // and OmnichannelSync.AesIv, so that a deployment keeps them out of the binary; the values
+        // below are the defaults.
         private const string SecretKey = "YOUR_SHARED_SECRET";
         private const string AesKey = "YOUR_AES_KEY";
         private const string AesIv = "YOUR_AES_IV";
@@ -50,7 +53,8 @@ namespace OmnichannelSync
                 if (_cachedEncryptedToken != null) return _cachedEncryptedToken;
                 try
                 {
-                    _cachedEncryptedToken = AesEncrypt(SecretKey, AesKey, AesIv);
+                    var settings = System.Configuration.ConfigurationManager.AppSettings;
+                    _cachedEncryptedToken = AesEncrypt(settings["OmnichannelSync.SecretKey"] ?? SecretKey, settings["OmnichannelSync.AesKey"] ?? AesKey, settings["OmnichannelSync.AesIv"] ?? AesIv);
                 }
                 catch (Exception ex)
                 {

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.ComponentModel.Composition;
 using InventoryPlusPlugIn;
 using OmnichannelSync.Views;
@@ -32,6 +33,12 @@ namespace OmnichannelSync
         /// to it.
         /// </summary>
         private static System.Threading.Timer _orderSyncTimer;
+
+        /// <summary>
+        /// The last stock post queued; each new post starts when it has finished.
+        /// </summary>
+        private static System.Threading.Tasks.Task _lastNotify = System.Threading.Tasks.Task.CompletedTask;
+        private static readonly object _notifyLock = new object();
 
         public static OmnichannelSyncPlugin Instance { get; private set; }
 
@@ -121,7 +128,9 @@ namespace OmnichannelSync
             // Initialize standalone taskbar popup notifier
             OmnichannelSync.Views.TaskbarNotifier.EnsureInitialized();
 
-            // Periodically sync pending offline orders
+            // Periodically sync pending offline orders. A timer left by an earlier instance is
+            // stopped, so only one runs.
+            _orderSyncTimer?.Dispose();
             _orderSyncTimer = new System.Threading.Timer(async (_) =>
             {
                 try
@@ -143,7 +152,10 @@ namespace OmnichannelSync
                     UseShellExecute = true
                 });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Could not open the Marketplace Hub page in the browser");
+            }
         }
 
         /// <summary>
@@ -475,10 +487,10 @@ namespace OmnichannelSync
         /// </summary>
         private static void NotifyServiceAgentStockDeltaAsync(long itemId, decimal physicalStock = -1m, decimal deltaQty = 0m, bool isDelta = true, long locId = 1, string reason = "POS Transaction", string itemName = "", string barcode = "", string sku = "", string category = "General", decimal mrp = 0m, decimal sellingRate = 0m, string hsnCode = "")
         {
-            // This is fire-and-forget: the caller returns before the POST finishes. Each line of a
-            // bill posts on its own task, so the posts can arrive in any order, and a failure is
-            // only logged.
-            System.Threading.Tasks.Task.Run(async () =>
+            // This is fire-and-forget: the caller returns before the POST finishes. The posts are
+            // chained, so they reach the service one at a time in the order of the calls, and a
+            // failure is only logged.
+            lock (_notifyLock) _lastNotify = _lastNotify.ContinueWith(async _ =>
             {
                 try
                 {
@@ -509,7 +521,7 @@ namespace OmnichannelSync
                     // retried or queued here.
                     _logger.Warn($"ServiceAgent stock notify failed (offline or inactive): {ex.Message}");
                 }
-            });
+            }, System.Threading.Tasks.TaskScheduler.Default).Unwrap();
         }
 
         /// <summary>
@@ -530,6 +542,8 @@ namespace OmnichannelSync
 
         public void Dispose()
         {
+            // The timer belongs to the most recently constructed instance.
+            if (Instance == this) _orderSyncTimer?.Dispose();
         }
 
         protected virtual void OnPropertyChanged(string propertyName)

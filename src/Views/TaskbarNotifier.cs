@@ -61,6 +61,11 @@ namespace OmnichannelSync.Views
                                 Text = "InventoryPlus Marketplace Hub"
                             };
 
+                            // The icon thread is a background thread that ends with the process, so
+                            // at exit the icon is removed on this thread rather than left in the tray.
+                            var iconThread = new WindowsFormsSynchronizationContext();
+                            System.AppDomain.CurrentDomain.ProcessExit += (s, e) => iconThread.Send(_ => _notifyIcon.Dispose(), null);
+
                             // Restore main window when balloon click
                             _notifyIcon.BalloonTipClicked += (s, e) =>
                             {
@@ -122,7 +127,8 @@ namespace OmnichannelSync.Views
                 _iconReady.Wait(2000);
                 if (_notifyIcon != null)
                 {
-                    _notifyIcon.ShowBalloonTip(timeoutMs, title ?? "Marketplace Hub", message ?? "", icon);
+                    // A balloon needs tip text, so an empty message shows the title alone.
+                    _notifyIcon.ShowBalloonTip(timeoutMs, title ?? "Marketplace Hub", string.IsNullOrEmpty(message) ? " " : message, icon);
                 }
             }
             catch { }

@@ -563,7 +563,7 @@ namespace OmnichannelSync.Views
                                         string c = country.Trim().ToUpperInvariant();
                                         if (c.Contains("INDIA") || c == "IN") return "IN";
                                         if (c.Contains("UNITED STATES") || c.Contains("USA") || c == "US") return "US";
-                                        if (c.Contains("UNITED KINGDOM") || c.Contains("UK") || c == "GB") return "GB";
+                                        if (c.Contains("UNITED KINGDOM") || c == "UK" || c == "GB") return "GB";
                                         if (c.Contains("EMIRATES") || c.Contains("UAE") || c == "AE" || c == "DUBAI") return "AE";
                                         if (c.Contains("SAUDI") || c == "SA") return "SA";
                                         if (c.Contains("CANADA") || c == "CA") return "CA";
@@ -1709,7 +1709,7 @@ namespace OmnichannelSync.Views
                                 if (allItems != null)
                                 {
                                     var matchedItem = allItems.FirstOrDefault(i =>
-                                        (!string.IsNullOrWhiteSpace(barcode) && string.Equals(i.code, barcode, StringComparison.OrdinalIgnoreCase)) ||
+                                        (!string.IsNullOrWhiteSpace(barcode) && string.Equals(i.barcode, barcode, StringComparison.OrdinalIgnoreCase)) ||
                                         (!string.IsNullOrWhiteSpace(sku) && (
                                             string.Equals(i.code, sku, StringComparison.OrdinalIgnoreCase) || 
                                             string.Equals(i.name, sku, StringComparison.OrdinalIgnoreCase) ||
@@ -1914,15 +1914,19 @@ namespace OmnichannelSync.Views
         {
             await SyncPendingOfflineOrdersStaticAsync();
 
-            // Refresh WebView dashboard UI
-            if (webView?.CoreWebView2 != null)
+            // Refresh WebView dashboard UI. This runs on a thread-pool thread, and WebView2 may be
+            // used only on the UI thread, so the refresh is marshalled to the dispatcher.
+            await this.Dispatcher.InvokeAsync(async () =>
             {
-                await webView.CoreWebView2.ExecuteScriptAsync(@"
-                    if (window.fetchOrders) window.fetchOrders();
-                    if (window.fetchStatus) window.fetchStatus();
-                    if (window.fetchMasterProducts) window.fetchMasterProducts();
-                ");
-            }
+                if (webView?.CoreWebView2 != null)
+                {
+                    await webView.CoreWebView2.ExecuteScriptAsync(@"
+                        if (window.fetchOrders) window.fetchOrders();
+                        if (window.fetchStatus) window.fetchStatus();
+                        if (window.fetchMasterProducts) window.fetchMasterProducts();
+                    ");
+                }
+            });
         }
 
         /// <summary>

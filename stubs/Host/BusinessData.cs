@@ -9,6 +9,7 @@ namespace Business.Data
         public long Id { get; set; }
         public string name { get; set; }
         public string code { get; set; }
+        public string barcode { get; set; }
         public long unit { get; set; }
     }
 
