@@ -63,8 +63,8 @@ namespace OmnichannelSync.Views
 
                             // The icon thread is a background thread that ends with the process, so
                             // at exit the icon is removed on this thread rather than left in the tray.
-                            var iconThread = new WindowsFormsSynchronizationContext();
-                            System.AppDomain.CurrentDomain.ProcessExit += (s, e) => iconThread.Send(_ => _notifyIcon.Dispose(), null);
+                            var iconContext = new WindowsFormsSynchronizationContext();
+                            System.AppDomain.CurrentDomain.ProcessExit += (s, e) => iconContext.Send(_ => _notifyIcon.Dispose(), null);
 
                             // Restore main window when balloon click
                             _notifyIcon.BalloonTipClicked += (s, e) =>

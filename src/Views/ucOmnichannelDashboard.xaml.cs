@@ -464,10 +464,10 @@ namespace OmnichannelSync.Views
                             }
                         }
 
-                        var ttHelperType = asm.GetType("DevExpress.Xpf.Core.ApplicationThemeHelper");
-                        if (ttHelperType != null)
+                        var themeHelperType = asm.GetType("DevExpress.Xpf.Core.ApplicationThemeHelper");
+                        if (themeHelperType != null)
                         {
-                            var currentName = ttHelperType.GetProperty("ApplicationThemeName", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null)?.ToString() ?? "";
+                            var currentName = themeHelperType.GetProperty("ApplicationThemeName", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null)?.ToString() ?? "";
                             if (!string.IsNullOrEmpty(currentName))
                             {
                                 if (currentName.IndexOf("Dark", StringComparison.OrdinalIgnoreCase) >= 0 ||
