@@ -32,7 +32,7 @@ namespace OmnichannelSync.Example
                 {
                     Console.WriteLine($"event: {hostEvent["Action"]}");
                     plugin.Func(hostEvent);
-                    // Each line posts on its own task; a pause keeps one event's posts ahead of the next.
+                    // The posts go out in the background; a pause lets one event's posts reach the service first.
                     Thread.Sleep(500);
                 }
                 if (args.Contains("--proc")) plugin.Proc();
